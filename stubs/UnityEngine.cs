@@ -9,7 +9,7 @@ namespace UnityEngine
 public static class Engine
 {
     internal static double time;
-    internal static List<Coroutine> coroutines = new();
+    static List<Coroutine> coroutines = new();
 
     public static void Update(float deltaTime)
     {
@@ -17,6 +17,15 @@ public static class Engine
         foreach (Coroutine coroutine in coroutines.Where(coroutine => coroutine.Due).ToArray())
             coroutine.Step();
         coroutines.RemoveAll(coroutine => coroutine.done);
+    }
+
+    // to the first yield now, on from Update
+    internal static Coroutine Run(IEnumerator routine)
+    {
+        Coroutine coroutine = new Coroutine { routine = routine };
+        coroutines.Add(coroutine);
+        coroutine.Step();
+        return coroutine;
     }
 }
 
@@ -47,7 +56,7 @@ public class GameObject
     {
         T component = new T { gameObject = this };
         components.Add(component);
-        Engine.coroutines.Add(new Coroutine { routine = component.Starting() });
+        Engine.Run(component.Starting());
         return component;
     }
 
@@ -63,17 +72,11 @@ public class MonoBehaviour
     // Start is private, as in Unity
     internal IEnumerator Starting()
     {
+        yield return null;
         GetType().GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(this, null);
-        yield break;
     }
 
-    public Coroutine StartCoroutine(IEnumerator routine)
-    {
-        Coroutine coroutine = new Coroutine { routine = routine };
-        Engine.coroutines.Add(coroutine);
-        coroutine.Step();
-        return coroutine;
-    }
+    public Coroutine StartCoroutine(IEnumerator routine) => Engine.Run(routine);
 }
 
 public static class Application
@@ -118,7 +121,7 @@ public class ScheduledItem
 
     public ScheduledItem Execute(Action action)
     {
-        Engine.coroutines.Add(new Coroutine { routine = Repeat(action) });
+        Engine.Run(Repeat(action));
         return this;
     }
 
