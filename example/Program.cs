@@ -1,4 +1,4 @@
-// Does the host's part: runs the Launcher, prints its view, and takes enter, leave and click.
+// The host: runs the Launcher, prints its view, takes enter, leave and click.
 using UnityEngine;
 using UnityEngine.UIElements;
 
