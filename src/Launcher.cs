@@ -96,7 +96,7 @@ public class Launcher : MonoBehaviour
     {
         progressBarLabel.text = GetProgressStateText((int)ProgressState.CHECKING_VERSION);
 
-        UnityWebRequest www = UnityWebRequest.Get(downloadVersionUrl);
+        using UnityWebRequest www = UnityWebRequest.Get(downloadVersionUrl);
         UnityWebRequestAsyncOperation operation = www.SendWebRequest();
 
         while (!operation.isDone)
@@ -126,7 +126,7 @@ public class Launcher : MonoBehaviour
     {
         progressBarLabel.text = GetProgressStateText((int)ProgressState.DOWNLOADING);
 
-        UnityWebRequest www = UnityWebRequest.Get(downloadUrl);
+        using UnityWebRequest www = UnityWebRequest.Get(downloadUrl);
         UnityWebRequestAsyncOperation operation = www.SendWebRequest();
 
         while (!operation.isDone)
@@ -147,6 +147,11 @@ public class Launcher : MonoBehaviour
         }
 
         progressBarLabel.text = GetProgressStateText((int)ProgressState.INSTALLING);
+
+        while (IsClientRunning())
+        {
+            yield return new WaitForSeconds(1);
+        }
 
         if (Directory.Exists(extractPath))
         {

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: only what Launcher calls, played frame by frame through Engine.Update.
+// Stand-in for the Unity engine: what Launcher calls, in frames played by Engine.Update.
 using System.Collections;
 using System.Reflection;
 using System.Xml.Linq;
@@ -19,7 +19,6 @@ public static class Engine
         coroutines.RemoveAll(coroutine => coroutine.done);
     }
 
-    // to the first yield now, on from Update
     internal static Coroutine Run(IEnumerator routine)
     {
         Coroutine coroutine = new Coroutine { routine = routine };
@@ -69,7 +68,6 @@ public class MonoBehaviour
 
     public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-    // Start is private, as in Unity
     internal IEnumerator Starting()
     {
         yield return null;
@@ -106,7 +104,7 @@ public class VisualElement
     public ScheduledItem schedule => new();
 
     public T Q<T>(string name) where T : VisualElement
-        => children.Select(child => child is T match && (name == null || name == child.name) ? match : child.Q<T>(name)).FirstOrDefault(found => found != null);
+        => children.Select(child => child is T match && (name == null || name == child.name) ? match : child.Q<T>(name)).OfType<T>().FirstOrDefault();
 
     public void SetEnabled(bool value) => enabledSelf = value;
 
@@ -179,7 +177,7 @@ public class UIDocument : MonoBehaviour
 
 namespace UnityEngine.Networking
 {
-public class UnityWebRequest
+public class UnityWebRequest : IDisposable
 {
     public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
@@ -212,6 +210,8 @@ public class UnityWebRequest
             result = Result.ConnectionError;
         }
     }
+
+    public void Dispose() => received.Dispose();
 }
 
 public class UnityWebRequestAsyncOperation

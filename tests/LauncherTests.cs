@@ -44,6 +44,7 @@ public class LauncherTests
     {
         for (int frame = 0; frame < 500 && Text != "ready" && Text?.StartsWith("error") != true; frame++, Thread.Sleep(20))
             Engine.Update(0.1f);
+        Engine.Update(0.1f);
     }
 
     void StartLauncher()
@@ -86,7 +87,6 @@ public class LauncherTests
     {
         Publish("2");
         StartLauncher();
-        Engine.Update(0.1f);
         Assert.True(actionButton.enabledSelf);
         actionButton.SendEvent(new ClickEvent());
         Engine.Update(0.1f);
@@ -108,9 +108,10 @@ public class LauncherTests
     {
         Publish("1");
         StartLauncher();
+        actionButton.SendEvent(new ClickEvent());
         Publish("2");
         Engine.Update(3600);
         Play();
-        Assert.Equal(("ready", "2"), (Text, File.ReadAllText(build + "version.txt")));
+        Assert.Equal(("ready", "2", true), (Text, File.ReadAllText(build + "version.txt"), actionButton.enabledSelf));
     }
 }
