@@ -89,7 +89,7 @@ public class Launcher : MonoBehaviour
 
     bool MayLaunch()
     {
-        return state == 6 && !IsClientRunning();
+        return state == (int)ProgressState.READY && !IsClientRunning();
     }
 
     IEnumerator DownloadAndCheckVersion()
