@@ -132,8 +132,7 @@ public class Launcher : MonoBehaviour
         while (!operation.isDone)
         {
             // only 80% for network download / 20% for installing
-            float networkPercent = (float)www.downloadProgress;
-            progressBar.value = networkPercent * 100.0f;
+            progressBar.value = www.downloadProgress * 100.0f;
             progressBar.value = progressBar.value * 0.8f;
             progressBarLabel.text = GetProgressStateText((int)ProgressState.DOWNLOADING) + " (" + progressBar.value.ToString("0") + "%)";
 
