@@ -73,8 +73,8 @@ public class Launcher : MonoBehaviour
         string versionLocalPath = Path.Combine(extractPath, "version.txt");
         if (File.Exists(versionLocalPath))
         {
-            string localVerion = File.ReadAllText(versionLocalPath);
-            if (localVerion != version)
+            string localVersion = File.ReadAllText(versionLocalPath);
+            if (localVersion != version)
             {
                 return false;
             }
