@@ -191,7 +191,7 @@ public class Launcher : MonoBehaviour
 
     void FixPermissionsProcess()
     {
-        string process = Path.Combine(extractPath, execName);
+        string processPath = Path.Combine(extractPath, execName);
 
         // set chmod +x via command process
         Process fixPermissions = new Process
@@ -199,7 +199,7 @@ public class Launcher : MonoBehaviour
             StartInfo =
             {
                 FileName = "chmod",
-                Arguments = "+x \"" + process + "\"",
+                Arguments = "+x \"" + processPath + "\"",
                 CreateNoWindow = true,
                 UseShellExecute = false
             }
