@@ -19,7 +19,7 @@ public class Launcher : MonoBehaviour
 
     string downloadPath;
     string extractPath;
-    int state = 0;
+    int state = (int)ProgressState.INITIALIZING;
 
     void Start()
     {

@@ -205,7 +205,7 @@ public class UnityWebRequest : IDisposable
             downloadHandler.data = received.ToArray();
             result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
         }
-        catch (Exception)
+        catch
         {
             result = Result.ConnectionError;
         }
